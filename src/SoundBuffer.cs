@@ -123,7 +123,7 @@ namespace VoiceConf
         /// jBufMaxSize, or to the current length, so that the next interval's minimum starts from a
         /// high value.
         /// </summary>
-        private int minJbSizeLastInterval = ConfigManager.BufferAmount;
+        private int minJbSizeLastInterval = ConfigManager.jBufMaxSize;
 
         public int currentPrefetchSize = ConfigManager.jbPrefetchSize;
 
@@ -682,8 +682,6 @@ namespace VoiceConf
                                             switch (decoderType)
                                             {
                                                 case VoiceConfTypes.SoundFormatterType.SPEEX:
-                                                    break;
-                                                case VoiceConfTypes.SoundFormatterType.OPUS:
                                                     break;
                                                 default:
                                                     floats = buffOwner.ConvertByteArrayToFloatArray(data);
