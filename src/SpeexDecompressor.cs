@@ -29,7 +29,7 @@ namespace VoiceConf
         internal const string SpeexLib = "libspeex.so.1";
         // Narrowband: 8000 Hz, 20 ms frames of 160 samples.
         internal const int SPEEX_MODEID_NB = 0;
-        internal const int FrameSize = 160;
+        private const int FrameSize = 160;
 
         [DllImport(SpeexLib)]
         internal static extern IntPtr speex_lib_get_mode(int mode);

@@ -11,14 +11,13 @@ namespace VoiceConf.Tests
 {
     public class DecodingTests
     {
-        private const string SpeexLib = "libspeex.so.1";
-        [DllImport(SpeexLib)]
+        [DllImport(SpeexDecompressor.SpeexLib)]
         private static extern IntPtr speex_encoder_init(IntPtr mode);
-        [DllImport(SpeexLib)]
+        [DllImport(SpeexDecompressor.SpeexLib)]
         private static extern int speex_encode(IntPtr state, float[] input, ref SpeexDecompressor.SpeexBits bits);
-        [DllImport(SpeexLib)]
+        [DllImport(SpeexDecompressor.SpeexLib)]
         private static extern void speex_bits_reset(ref SpeexDecompressor.SpeexBits bits);
-        [DllImport(SpeexLib)]
+        [DllImport(SpeexDecompressor.SpeexLib)]
         private static extern int speex_bits_write(ref SpeexDecompressor.SpeexBits bits, byte[] bytes, int maxLength);
 
         private const int Frames = 10;

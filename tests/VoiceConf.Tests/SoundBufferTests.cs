@@ -43,7 +43,7 @@ namespace VoiceConf.Tests
         /// <summary>
         /// A 20 ms PCM frame whose samples all have the given value.
         /// </summary>
-        internal static byte[] Frame(short value, int samples = 160)
+        private static byte[] Frame(short value, int samples = 160)
         {
             byte[] data = new byte[samples * 2];
             for (int i = 0; i < samples; i++)
