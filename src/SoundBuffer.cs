@@ -234,12 +234,14 @@ namespace VoiceConf
                     // After a long pause between packets, the receive history is cleared so the
                     // pause is not counted as loss or jitter. lastSeqNoFetchFromJBuf is moved to
                     // this packet, so stragglers from before the pause count as too late.
-                    if (diff.Seconds > ConfigManager.talksproutEndDetectionTime)
+                    if (diff.TotalSeconds > ConfigManager.talksproutEndDetectionTime)
                     {
                         if (ConfigManager.logRxAddDataToBuf)
                             ClientWarningManager.get().reportTrace("RX40 addBuf LONG_TIME_SINCE_LAST_FRAME_CLEAN_UP sn " + packetId.ToString() + " snd " + m_senderId + " ch " + channel + " jbLen " + jBuf.Count.ToString() + " " + getSeqNosInJBuf());
 
                         recSeqNosList.Clear();
+                        lastSeqNoRemovedFromRecSeqNosList = packetId - 1;
+                        lastTs = tsNow - TimeSpan.FromMilliseconds(ConfigManager.frameInterval);
 
                         lastPacketIntoJbTime = DateTime.Now;
                         lastSeqNoFetchFromJBuf = packetId;

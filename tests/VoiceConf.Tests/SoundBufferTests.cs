@@ -96,6 +96,12 @@ namespace VoiceConf.Tests
             Add(1, 1);
             Assert.Equal(1, buffer.playStats.skippedPackage);
             Assert.Equal(" jBuf: 7 8 9 10 11", buffer.getSeqNosInJBuf());
+
+            // After a pause of just over a minute, frames from before it count as too late.
+            buffer.lastPacketIntoJbTime = DateTime.Now.AddSeconds(-61);
+            Add(20, 20);
+            Add(12, 12);
+            Assert.Equal(2, buffer.playStats.skippedPackage);
         }
 
         [Fact]
