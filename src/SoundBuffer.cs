@@ -21,7 +21,7 @@ namespace VoiceConf
             int size;
             private byte[] data;
 
-            private string Channel;
+            private string channel;
             private VoiceConfTypes.SoundFormatterType fType;
             private bool playSilence = false;
 
@@ -38,10 +38,10 @@ namespace VoiceConf
             {
                 return data;
             }
-            public string channel
+            public string Channel
             {
-                get { return Channel; }
-                set { Channel = value; }
+                get { return channel; }
+                set { channel = value; }
             }
 
             public int Size
@@ -484,7 +484,7 @@ namespace VoiceConf
                             SoundData s = jBuf.Values[0];
                             Int64 seqNoToPlay = jBuf.Keys[0];
 
-                            channel = s.channel;
+                            channel = s.Channel;
                             byte[] dt = s.getSoundDataFromBuff();
 
                             // The next sequence number expected, counting gap frames already
