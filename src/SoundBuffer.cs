@@ -812,9 +812,9 @@ namespace VoiceConf
                 // Target depth is the minimum plus the jitter in whole frames, rounded up. For
                 // example, min 2, jitter 25 ms and a 20 ms interval give 2 + 2 = 4.
                 if (ConfigManager.dynJbPrefetchFromJitterUseLast)
-                    fetchSize = ConfigManager.minDynJbPrefetchSize + (int)Math.Ceiling((double)(newAbsJitter / ConfigManager.frameInterval));
+                    fetchSize = ConfigManager.minDynJbPrefetchSize + (int)Math.Ceiling(newAbsJitter / ConfigManager.frameInterval);
                 else
-                    fetchSize = ConfigManager.minDynJbPrefetchSize + (int)Math.Ceiling((double)(jitter / ConfigManager.frameInterval));
+                    fetchSize = ConfigManager.minDynJbPrefetchSize + (int)Math.Ceiling(jitter / ConfigManager.frameInterval);
 
                 playStats.lastCalcPrefetch = fetchSize;
 
