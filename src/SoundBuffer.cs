@@ -490,32 +490,32 @@ namespace VoiceConf
                             // The next sequence number expected, counting gap frames already
                             // covered. For example, with last fetched 10 and lastPacketGap 1, the
                             // next expected number is 12.
-                            Int64 seqNoPreviouslyPlayed = lastSeqNoFetchFromJBuf + lastPacketGap + 1;
+                            Int64 seqNoExpected = lastSeqNoFetchFromJBuf + lastPacketGap + 1;
 
                             // Gaps are covered only up to ceil(currentPrefetchSize / 2) numbers
                             // past the last fetched frame. With prefetch 5, the limit is 10 + 3 =
                             // 13. If the head is 14, then 11, 12 and 13 are covered one call at a
                             // time, and after that the head plays.
-                            if (ConfigManager.compensateLostFrames && seqNoToPlay > seqNoPreviouslyPlayed && seqNoPreviouslyPlayed <= (lastSeqNoFetchFromJBuf + (int)Math.Ceiling(currentPrefetchSize / 2d)))
+                            if (ConfigManager.compensateLostFrames && seqNoToPlay > seqNoExpected && seqNoExpected <= (lastSeqNoFetchFromJBuf + (int)Math.Ceiling(currentPrefetchSize / 2d)))
                             {
                                 lastPacketGap++;
 
                                 // The first compensateByRepeatNos missing frames replay the last
                                 // frame. Later missing frames, or any when nothing was played yet,
                                 // get silence of the same length as the head frame.
-                                if (seqNoPreviouslyPlayed <= (lastSeqNoFetchFromJBuf + ConfigManager.compensateByRepeatNos) && lastData != null)
+                                if (seqNoExpected <= (lastSeqNoFetchFromJBuf + ConfigManager.compensateByRepeatNos) && lastData != null)
                                 {
                                     data = lastData;
                                     playStats.playLastFrameAgain++;
                                     if (ConfigManager.logRxGetDataFromBuff)
-                                        ClientWarningManager.get().reportTrace("RX63 getBuf LossRepeatLast " + " sn " + seqNoPreviouslyPlayed.ToString() + " snd " + m_senderId + " ch " + channel + " jbLen " + jBuf.Count.ToString() + " " + getSeqNosInJBuf());
+                                        ClientWarningManager.get().reportTrace("RX63 getBuf LossRepeatLast " + " sn " + seqNoExpected.ToString() + " snd " + m_senderId + " ch " + channel + " jbLen " + jBuf.Count.ToString() + " " + getSeqNosInJBuf());
                                 }
                                 else
                                 {
                                     data = new byte[dt.Length];
                                     playStats.silenceFrames++;
                                     if (ConfigManager.logRxGetDataFromBuff)
-                                        ClientWarningManager.get().reportTrace("RX64 getBuf LossSilence " + " sn " + seqNoPreviouslyPlayed.ToString() + " snd " + m_senderId + " ch " + channel + " jbLen " + jBuf.Count.ToString() + " " + getSeqNosInJBuf());
+                                        ClientWarningManager.get().reportTrace("RX64 getBuf LossSilence " + " sn " + seqNoExpected.ToString() + " snd " + m_senderId + " ch " + channel + " jbLen " + jBuf.Count.ToString() + " " + getSeqNosInJBuf());
                                 }
 
                                 dataReady = true;
