@@ -187,9 +187,9 @@ namespace VoiceConf
             return isbuffering;
         }
 
-        public void setBuffering(bool var)
+        public void setBuffering(bool buffering)
         {
-            isbuffering = var;
+            isbuffering = buffering;
         }
 
         public String getSeqNosInJBuf()
